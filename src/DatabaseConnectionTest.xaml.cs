@@ -17,7 +17,7 @@ namespace ixmevel
         {
             InitializeComponent();
             
-            _connectionString = "Server=db.example;Database=app_tool_organizer;Uid=app_tool_organizer;Pwd=YOUR_DB_PASSWORD;SslMode=Required;";
+            _connectionString = Properties.Settings.Default.DatabaseConnectionString;
         }
 
         private async void TestConnectionButton_Click(object sender, RoutedEventArgs e)

@@ -451,7 +451,7 @@ namespace ixmevel
                         // Stored paths are compared case-insensitively because Windows file names
                         // ignore case. A null appInfo means the file could not be turned into an
                         // entry.
-                        if (appInfo != null && !_applications.Any(a => a.ExecutablePath.Equals(file, StringComparison.OrdinalIgnoreCase)))
+                        if (appInfo != null && !_applications.Any(a => a.ExecutablePath.Equals(appInfo.ExecutablePath, StringComparison.OrdinalIgnoreCase)))
                         {
                             _applications.Add(appInfo);
                             addedCount++;
@@ -639,9 +639,9 @@ public static class IconExtractor
 
             // Generate unique filename for the icon
             string fileName = Path.GetFileNameWithoutExtension(executablePath);
-            // The name is built from the file name and its hash. An existing PNG under that name
-            // is returned without extracting again.
-            string iconPath = Path.Combine(IconsDirectory, $"{fileName}_{Path.GetFileName(executablePath).GetHashCode()}.png");
+            // The name is built from the file name and the full path's hash. An existing PNG under
+            // that name is returned without extracting again.
+            string iconPath = Path.Combine(IconsDirectory, $"{fileName}_{executablePath.GetHashCode()}.png");
 
             // If icon already exists, return it
             if (File.Exists(iconPath))

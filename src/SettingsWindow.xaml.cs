@@ -58,7 +58,7 @@ namespace ixmevel
                 VersionText.Text = $"RHCE Tools Organizer v{version?.Major}.{version?.Minor}.{version?.Build}";
                 
                 // Build date is approximated from assembly write time
-                var buildDate = System.IO.File.GetCreationTime(assembly.Location);
+                var buildDate = System.IO.File.GetLastWriteTime(assembly.Location);
                 BuildDateText.Text = buildDate.ToString("yyyy-MM-dd HH:mm:ss");
                 
                 // System info
@@ -207,6 +207,13 @@ namespace ixmevel
         private async void Refresh_Click(object sender, RoutedEventArgs e)
         {
             await LoadSettingsData();
+        }
+
+        private void TestDatabase_Click(object sender, RoutedEventArgs e)
+        {
+            var databaseTestWindow = new DatabaseConnectionTest();
+            databaseTestWindow.Owner = this;
+            databaseTestWindow.ShowDialog();
         }
 
         private void Close_Click(object sender, RoutedEventArgs e)

@@ -21,7 +21,7 @@ namespace ixmevel
 
     public static class UpdateManager
     {
-        private static readonly string UpdateCheckUrl = "https://updates.example/update-check.php";
+        private static string UpdateCheckUrl => Properties.Settings.Default.UpdateCheckUrl;
         private static readonly string CurrentVersion = "1.0.0";
         private static readonly System.Net.Http.HttpClient httpClient = new System.Net.Http.HttpClient
         {
