@@ -16,7 +16,7 @@ namespace ixmevel.Services
         {
             // Only values that stay the same across starts go into the hash, so the ID of a
             // device never changes once it is registered.
-            string machineKey = $"{Environment.MachineName}|{Environment.ProcessorCount}|{RuntimeInformation.OSArchitecture}";
+            string machineKey = $"{GetDeviceName()}|{Environment.ProcessorCount}|{RuntimeInformation.OSArchitecture}";
             byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(machineKey));
             return Convert.ToHexString(hash, 0, 16);
         }
