@@ -68,6 +68,13 @@ namespace ixmevel
         {
             try
             {
+                // The installer is run elevated, so it is fetched only over the scheme that the
+                // update check itself uses.
+                if (!Uri.TryCreate(updateInfo.DownloadUrl, UriKind.Absolute, out Uri? downloadUri) || downloadUri.Scheme != new Uri(UpdateCheckUrl).Scheme)
+                {
+                    return null;
+                }
+
                 string tempPath = Path.Combine(Path.GetTempPath(), "PelsaDexOrganizerUpdate.exe");
                 
                 using var response = await httpClient.GetAsync(updateInfo.DownloadUrl, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
@@ -96,8 +103,10 @@ namespace ixmevel
 
                 return tempPath;
             }
-            catch (Exception)
+            catch (Exception ex) when (ex is System.Net.Http.HttpRequestException || ex is TaskCanceledException)
             {
+                // A failed or timed-out connection gives null; a disk or permission error reaches
+                // the caller, which shows its message.
                 return null;
             }
         }

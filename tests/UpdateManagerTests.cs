@@ -80,6 +80,17 @@ namespace ixmevel.Tests
         }
 
         [Fact]
+        public async Task DownloadOnAnotherSchemeThanTheCheckIsRefused()
+        {
+            File.WriteAllBytes(Path.Combine(_installersFolder, "1.2.0.exe"), new byte[10]);
+            StartServer();
+            Properties.Settings.Default["UpdateCheckUrl"] = $"https://127.0.0.1:{_port}/update-check.php";
+            var updateInfo = new UpdateInfo { LatestVersion = "1.2.0", DownloadUrl = $"http://127.0.0.1:{_port}/1.2.0.exe" };
+
+            Assert.Null(await UpdateManager.DownloadUpdateAsync(updateInfo));
+        }
+
+        [Fact]
         public async Task OnlyTheCurrentVersionGivesNoUpdate()
         {
             File.WriteAllBytes(Path.Combine(_installersFolder, "1.0.0.exe"), new byte[10]);
