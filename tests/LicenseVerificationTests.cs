@@ -1,6 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using ixmevel.Services;
 using MySql.Data.MySqlClient;
@@ -88,10 +86,7 @@ namespace ixmevel.Tests
         public async Task UnreachableDatabaseGivesAnInvalidStatusNotAnException()
         {
             // A port that was free a moment ago: nothing answers there.
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = UpdateManagerTests.FreePort();
             Properties.Settings.Default["DatabaseConnectionString"] =
                 $"Server=127.0.0.1;Port={port};Database=app_tool_organizer;Uid=app_tool_organizer;Pwd=organizer_test;SslMode=Disabled;Connection Timeout=5;";
             var service = new LicenseVerificationService();

@@ -21,7 +21,7 @@ namespace ixmevel.Tests
             Properties.Settings.Default["UpdateCheckUrl"] = $"http://127.0.0.1:{_port}/update-check.php";
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
