@@ -42,7 +42,7 @@ namespace ixmevel
                 // Load database status
                 await LoadDatabaseStatus();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Handle any errors gracefully
             }
@@ -68,7 +68,7 @@ namespace ixmevel
                 
                 SystemInfoText.Text = $"OS: {osVersion}\nMachine: {machineName}\nUser: {userName}";
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 VersionText.Text = "RHCE Tools Organizer v1.0";
                 BuildDateText.Text = "Unknown";
@@ -83,7 +83,7 @@ namespace ixmevel
                 DeviceIdText.Text = $"Device ID: {_licenseService.CurrentDeviceId}";
                 DeviceNameText.Text = $"Device Name: {DeviceIdGenerator.GetDeviceName()}";
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 DeviceIdText.Text = "Device ID: Unable to load";
                 DeviceNameText.Text = "Device Name: Unable to load";
@@ -136,7 +136,7 @@ namespace ixmevel
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 LicenseStatusText.Text = "❌ Error checking license status";
                 LicenseStatusText.Style = (Style)FindResource("StatusErrorStyle");
@@ -165,7 +165,7 @@ namespace ixmevel
                     LastAccessText.Text = "Last Access: Not available";
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 RegisteredEmailText.Text = "Registered Gmail: Error loading";
                 RegistrationDateText.Text = "Registration Date: Error loading";
