@@ -350,12 +350,12 @@ namespace ixmevel
 
         private void AppTile_DragEnter(object sender, DragEventArgs e)
         {
-            if (e.Data.GetDataPresent("ApplicationInfo") && sender is Button)
+            if (e.Data.GetDataPresent("ApplicationInfo") && sender is Button button)
             {
                 e.Effects = DragDropEffects.Move;
                 
                 // Visual feedback - highlight drop target
-                ((Button)sender).Opacity = 0.7;
+                button.Opacity = 0.7;
             }
             else
             {
@@ -546,7 +546,7 @@ namespace ixmevel
                     string? targetPath = shortcut.TargetPath;
                     // An empty target is reported as null, so callers treat it the same as a
                     // failed lookup.
-                    return string.IsNullOrEmpty(targetPath) ? null : (string?)targetPath;
+                    return string.IsNullOrEmpty(targetPath) ? null : targetPath;
                 }
             }
             catch
