@@ -574,7 +574,6 @@ namespace ixmevel
                 // width of 960 gives 920 / 208 = 4.4, which truncates to 4 columns, clamped to the
                 // range 1..12.
                 int columns = Math.Max(1, Math.Min(12, (int)(availableWidth / tileWidth)));
-                columns = Math.Max(1, columns); // Minimum 1 column, maximum 12 columns
                 
                 if (ApplicationsContainer.ItemsPanel != null)
                 {
