@@ -17,7 +17,7 @@ namespace ixmevel
         /// These are the storyboards currently driving the dots, kept so they can be stopped. The
         /// field is null when none are running.
         /// </summary>
-        private Storyboard[] _dotStoryboards;
+        private Storyboard[]? _dotStoryboards;
         /// <summary>
         /// This is true only after the service reports success and the success display has
         /// finished. OnClosing reads it to decide whether to shut down the application.

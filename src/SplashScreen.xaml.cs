@@ -32,7 +32,7 @@ namespace ixmevel
             _timer.Start();
         }
 
-        private void Timer_Tick(object sender, EventArgs e)
+        private void Timer_Tick(object? sender, EventArgs e)
         {
             _counter++;
 
