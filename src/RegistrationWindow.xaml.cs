@@ -108,7 +108,7 @@ namespace ixmevel
                     // Show completion animation
                     await Dispatcher.InvokeAsync(async () =>
                     {
-                        await ShowSuccessAnimation();
+                        await ShowSuccessAnimationAsync();
                         RegistrationSuccessful = true;
                         RegisterButton.Content = "Done"; // Show Done button for user
                         RegisterButton.IsEnabled = true;
@@ -570,7 +570,7 @@ namespace ixmevel
             });
         }
 
-        private async Task ShowSuccessAnimation()
+        private async Task ShowSuccessAnimationAsync()
         {
             // Hide loading animation
             HideLoadingAnimation();

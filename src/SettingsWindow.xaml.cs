@@ -23,10 +23,10 @@ namespace ixmevel
 
         private async void SettingsWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            await LoadSettingsData();
+            await LoadSettingsDataAsync();
         }
 
-        private async Task LoadSettingsData()
+        private async Task LoadSettingsDataAsync()
         {
             try
             {
@@ -37,10 +37,10 @@ namespace ixmevel
                 LoadDeviceInfo();
 
                 // Load license status
-                await LoadLicenseStatus();
+                await LoadLicenseStatusAsync();
 
                 // Load database status
-                await LoadDatabaseStatus();
+                await LoadDatabaseStatusAsync();
             }
             catch (Exception)
             {
@@ -90,7 +90,7 @@ namespace ixmevel
             }
         }
 
-        private async Task LoadLicenseStatus()
+        private async Task LoadLicenseStatusAsync()
         {
             try
             {
@@ -110,7 +110,7 @@ namespace ixmevel
                     UnregisteredPanel.Visibility = Visibility.Collapsed;
                     
                     // Load registration details from database
-                    await LoadRegistrationDetails();
+                    await LoadRegistrationDetailsAsync();
                 }
                 else
                 {
@@ -145,7 +145,7 @@ namespace ixmevel
             }
         }
 
-        private async Task LoadRegistrationDetails()
+        private async Task LoadRegistrationDetailsAsync()
         {
             try
             {
@@ -173,7 +173,7 @@ namespace ixmevel
             }
         }
 
-        private async Task LoadDatabaseStatus()
+        private async Task LoadDatabaseStatusAsync()
         {
             try
             {
@@ -206,7 +206,7 @@ namespace ixmevel
 
         private async void Refresh_Click(object sender, RoutedEventArgs e)
         {
-            await LoadSettingsData();
+            await LoadSettingsDataAsync();
         }
 
         private void TestDatabase_Click(object sender, RoutedEventArgs e)
